@@ -95,7 +95,7 @@ internal sealed class Engine
         Disk.Write(FileAt(p, "activation.json"), raw, true);
     }
 
-    internal async Task<Catalog> Versions(Product p, bool offline, CancellationToken ct)
+    internal async Task<Catalog> Versions(Product p, bool offline, CancellationToken ct = default)
     {
         using var _ = Writer(p);
         return offline ? repo.Cached(p, true) : await repo.Refresh(p, ct);
@@ -108,7 +108,7 @@ internal sealed class Engine
         c.Releases.SingleOrDefault(r => r.Version == version) ??
         throw new ManagerError("Version not in the signed catalog.");
 
-    internal async Task<string> Download(Product p, string version, bool offline, CancellationToken ct)
+    internal async Task<string> Download(Product p, string version, bool offline, CancellationToken ct = default)
     {
         using var _ = Writer(p);
         Contract.Require(home.Activated(p), "Activate this product first.");

@@ -153,7 +153,7 @@ internal sealed class Images
         // new file instead of reusing an old one.
         using var m=new MemoryStream();s.CopyTo(m);var script=m.ToArray();string hash=Contract.Digest(script);
         string tool=Path.Combine(home.Data(home.Product("audio.galdevel.overpass")),"tools","validate-"+hash+".ps1");
-        if(Disk.Attr(tool)is null)Disk.Write(tool,script,overwrite:false);
+        if(Disk.Attr(tool)is null)Disk.Write(tool,script,replace:false);
         // The stream stays open until the method returns, and FileShare.Read refuses writers, so
         // the file checked against the embedded digest is the one PowerShell runs.
         Disk.Plain(tool);using var stream=new FileStream(tool,FileMode.Open,FileAccess.Read,FileShare.Read);
@@ -173,7 +173,7 @@ internal sealed class Images
             {
                 string diagnostic=error.Result+"\n"+output.Result;
                 // Up to 3000 characters of stderr followed by stdout are kept for diagnosis.
-                Disk.Write(Path.Combine(home.Sandbox,"validator-error.txt"),Encoding.UTF8.GetBytes(diagnostic[..Math.Min(3000,diagnostic.Length)]),overwrite:true);
+                Disk.Write(Path.Combine(home.Sandbox,"validator-error.txt"),Encoding.UTF8.GetBytes(diagnostic[..Math.Min(3000,diagnostic.Length)]),replace:true);
             }
             throw new ManagerError("Overpass hash/ABI/runtime validation failed; no release activated.");
         }
