@@ -1,7 +1,11 @@
 using System.Diagnostics;
-using System.Reflection;
+using System.IO.Compression;
+using System.Text;
 using System.Text.Json;
-using DorvoTix;
+using System.Text.Json.Nodes;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -32,7 +36,7 @@ internal sealed class Sandbox : IDisposable
         return output;
     }
 
-    /// <summary>Publishes a release whose files are given as name and text pairs.</summary>
+    /// <summary>Publishes a release of the given files through the stand-in.</summary>
     internal void Release(string product, string version, params (string Name, byte[] Bytes)[] files)
     {
         var src = Path.Combine(Dir, "src-" + version);
@@ -73,6 +77,66 @@ internal sealed class Sandbox : IDisposable
     }
 
     internal ManagerHome Home => new(Dir);
+
+    /// <summary>Signs as the publisher does, with the release key the stand-in keeps in the sandbox.</summary>
+    internal string Sign(string domain, byte[] payload, string pemFile = "release-key.pem")
+    {
+        using var reader = File.OpenText(Path.Combine(Dir, pemFile));
+        var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        signer.Init(true, (AsymmetricKeyParameter)new PemReader(reader).ReadObject());
+        byte[] message = [.. Encoding.UTF8.GetBytes($"galdevel-audio/{domain}/v1\0"), .. payload];
+        signer.BlockUpdate(message, 0, message.Length);
+        return Convert.ToBase64String(signer.GenerateSignature());
+    }
+
+    internal string ReleaseKeyId => Home.Settings.ReleaseKeys.Keys.Single();
+
+    internal byte[] Envelope(string domain, string payload, string keyId = null) =>
+        JsonSerializer.SerializeToUtf8Bytes(new Envelope(keyId ?? ReleaseKeyId,
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)), Sign(domain, Encoding.UTF8.GetBytes(payload))), Contract.Json);
+
+    internal string FeedCatalog(string product) => Path.Combine(Dir, "feed", "catalogs", product + ".json");
+
+    /// <summary>The published catalog of a product, edited and signed again.</summary>
+    internal byte[] Resign(string product, Action<JsonObject> edit)
+    {
+        var envelope = Contract.Parse<Envelope>(File.ReadAllBytes(FeedCatalog(product)));
+        var catalog = JsonNode.Parse(Convert.FromBase64String(envelope.Payload))!.AsObject();
+        edit(catalog);
+        return Envelope("catalog", catalog.ToJsonString());
+    }
+
+    /// <summary>A zip of the given entries, with a package manifest of the listed ones.</summary>
+    internal static byte[] Zip((string Name, byte[] Bytes)[] files, int listed = int.MaxValue)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+        {
+            var manifest = new JsonArray();
+            foreach (var (name, bytes) in files)
+            {
+                using (var entry = zip.CreateEntry(name).Open()) entry.Write(bytes, 0, bytes.Length);
+                if (manifest.Count < listed) manifest.Add(new JsonObject { ["path"] = name, ["sha256"] = Contract.Digest(bytes) });
+            }
+            using var writer = new StreamWriter(zip.CreateEntry("package-manifest.json").Open());
+            writer.Write(new JsonObject { ["schemaVersion"] = 1, ["files"] = manifest }.ToJsonString());
+        }
+        return buffer.ToArray();
+    }
+
+    /// <summary>Puts an archive where Repository keeps it, and returns the release that names it.</summary>
+    internal Release Stage(ManagerHome home, Product p, byte[] archive)
+    {
+        var digest = Contract.Digest(archive);
+        var release = new Release("1.0.0", DateTimeOffset.UtcNow, "Notes.", new Compatibility("windows-x64", "1.0.0", 1, 1, "Notes."),
+            archive.Length, digest, "packages/" + digest + ".zip", ReleaseKeyId, "");
+        var path = new Repository(home).Archive(p, release);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, archive);
+        return release;
+    }
+
+    internal static byte[] Text(string s) => Encoding.UTF8.GetBytes(s);
 
     public void Dispose()
     {
