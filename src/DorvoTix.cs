@@ -296,7 +296,7 @@ static class Program
                 if (cmd == "sync" || (cmd == "worker" && !waiting)) return failed ? 1 : 0;
                 // While a product waits for idle the pause is capped, e.g. a six-hour interval
                 // becomes 10,000 ms.
-                await Task.Delay(waiting ? Math.Min(interval, 10_000) : interval, cancel.Token);
+                try { await Task.Delay(waiting ? Math.Min(interval, 10_000) : interval, cancel.Token); } catch (OperationCanceledException) { }
             } while (!cancel.IsCancellationRequested);
             return 0;
         }
