@@ -121,10 +121,10 @@ static int get_mount_point(struct slot *s, uint8_t *out, int size, int *written)
     if (n < 0) return 0;   /* not a link: EINVAL */
     target[n] = 0;
     snprintf(substitute, sizeof substitute, "\\??\\%s", target);
-    if (!out || size < 16) { errno = ERANGE; return 0; }
-    long sub = utf16(substitute, out + 16, (size_t)size - 16);
-    long print = sub < 0 || (size_t)size < 16 + (size_t)sub + 2 ? -1 : utf16(target, out + 16 + sub + 2, (size_t)size - 16 - sub - 2);
-    if (print < 0 || (size_t)size < 16 + (size_t)sub + 2 + (size_t)print + 2) { errno = ERANGE; return 0; }
+    long room = (long)size - 16 - 4;   /* past the header, less the two terminators */
+    long sub = !out || room < 0 ? -1 : utf16(substitute, out + 16, (size_t)room);
+    long print = sub < 0 ? -1 : utf16(target, out + 16 + sub + 2, (size_t)(room - sub));
+    if (print < 0) { errno = ERANGE; return 0; }
     int total = (int)(16 + sub + 2 + print + 2);
     uint16_t header[6] = { (uint16_t)(total - 8), 0, 0, (uint16_t)sub, (uint16_t)(sub + 2), (uint16_t)print };
     uint32_t tag = MOUNT_POINT_TAG;

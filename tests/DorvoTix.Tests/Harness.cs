@@ -89,7 +89,11 @@ internal sealed class Sandbox : IDisposable
         return Convert.ToBase64String(signer.GenerateSignature());
     }
 
-    internal string ReleaseKeyId => Home.Settings.ReleaseKeys.Keys.Single();
+    internal string ReleaseKeyId =>
+        Contract.Parse<Bootstrap>(File.ReadAllBytes(Path.Combine(Dir, "publisher.json"))).ReleaseKeys.Keys.Single();
+
+    /// <summary>The message of the ManagerError that the action must throw.</summary>
+    internal static string Refused(Action action) => Assert.Throws<ManagerError>(action).Message;
 
     internal byte[] Envelope(string domain, string payload, string keyId = null) =>
         JsonSerializer.SerializeToUtf8Bytes(new Envelope(keyId ?? ReleaseKeyId,

@@ -7,8 +7,6 @@ public class ImageTests
 {
     const string Overpass = "audio.galdevel.overpass";
 
-    static string Refused(Action action) => Assert.Throws<ManagerError>(action).Message;
-
     static async Task<(ManagerHome Home, Images Images, Product Product, Release Release)> Published(Sandbox sandbox, string product)
     {
         var home = sandbox.Home;
@@ -29,7 +27,7 @@ public class ImageTests
         Assert.Equal("one", File.ReadAllText(Path.Combine(store, "scan", "Alpha.clap")));
         images.Verify(p, release);
         File.WriteAllText(Path.Combine(store, "payload", "Alpha.clap"), "two");
-        Assert.Equal("Image verification failed: Alpha.clap", Refused(() => images.Verify(p, release)));
+        Assert.Equal("Image verification failed: Alpha.clap", Sandbox.Refused(() => images.Verify(p, release)));
     }
 
     [Fact]
@@ -40,9 +38,9 @@ public class ImageTests
         var p = home.Product(Sandbox.Alpha);
         var images = new Images(home, new Repository(home));
         var unlisted = sandbox.Stage(home, p, Sandbox.Zip([("Alpha.clap", Sandbox.Text("one")), ("extra.dll", Sandbox.Text("x"))], listed: 1));
-        Assert.Equal("Package is not a closed product image.", Refused(() => images.Prepare(p, unlisted)));
+        Assert.Equal("Package is not a closed product image.", Sandbox.Refused(() => images.Prepare(p, unlisted)));
         var escaping = sandbox.Stage(home, p, Sandbox.Zip([("Alpha.clap", Sandbox.Text("one")), ("../evil.txt", Sandbox.Text("x"))]));
-        Assert.Equal("Unsafe package entry component.", Refused(() => images.Prepare(p, escaping)));
+        Assert.Equal("Unsafe package entry component.", Sandbox.Refused(() => images.Prepare(p, escaping)));
         Assert.Empty(Directory.GetFileSystemEntries(Path.GetDirectoryName(images.PathFor(p, unlisted.Sha256))!));
     }
 
@@ -84,7 +82,7 @@ public class ImageTests
     {
         using var sandbox = OverpassRelease(PortableExecutable(0x014C));
         var (_, images, p, release) = await Published(sandbox, Overpass);
-        Assert.Equal("Overpass hash/ABI/runtime validation failed; no release activated.", Refused(() => images.Prepare(p, release)));
+        Assert.Equal("Overpass hash/ABI/runtime validation failed; no release activated.", Sandbox.Refused(() => images.Prepare(p, release)));
         Assert.Contains("ABI", File.ReadAllText(Path.Combine(sandbox.Dir, "validator-error.txt")));
         Assert.False(Directory.Exists(images.PathFor(p, release.Sha256)));
     }

@@ -3,8 +3,6 @@ namespace DorvoTix.Tests;
 /// <summary>Disk commits, junctions over the kernel32 stand-in, file leases and package downloads.</summary>
 public class StorageTests
 {
-    static string Refused(Action action) => Assert.Throws<ManagerError>(action).Message;
-
     [Fact]
     public void DiskWriteReplacesOnlyWhenAsked()
     {
@@ -40,18 +38,18 @@ public class StorageTests
         Junction.Ensure(link, one);
         Assert.Equal(one, Junction.Target(link));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(link, "kept.txt")));
-        Assert.StartsWith("Unmanaged filesystem redirection", Refused(() => Disk.Plain(Path.Combine(link, "kept.txt"))));
+        Assert.StartsWith("Unmanaged filesystem redirection", Sandbox.Refused(() => Disk.Plain(Path.Combine(link, "kept.txt"))));
         Junction.Ensure(link, one);
-        Assert.StartsWith("Refusing a foreign installation projection", Refused(() => Junction.Ensure(link, two)));
-        Assert.StartsWith("Active path changed outside the manager", Refused(() => Junction.Switch(link, two, one)));
-        Assert.StartsWith("Active path changed outside the manager", Refused(() => Junction.Switch(link, null, two)));
+        Assert.StartsWith("Refusing a foreign installation projection", Sandbox.Refused(() => Junction.Ensure(link, two)));
+        Assert.StartsWith("Active path changed outside the manager", Sandbox.Refused(() => Junction.Switch(link, two, one)));
+        Assert.StartsWith("Active path changed outside the manager", Sandbox.Refused(() => Junction.Switch(link, null, two)));
 
         Junction.Switch(link, one, two);
         Assert.Equal(two, Junction.Target(link));
         Junction.Switch(link, two, null);
         Assert.Null(Disk.Attr(link));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(one, "kept.txt")));
-        Assert.StartsWith("An existing path is not a manager-owned junction", Refused(() => Junction.Target(one)));
+        Assert.StartsWith("An existing path is not a manager-owned junction", Sandbox.Refused(() => Junction.Target(one)));
 
         held.WriteByte(1);
         held.Flush(true);

@@ -18,8 +18,6 @@ public class TrustTests
         return sandbox;
     }
 
-    static string Refused(Action action) => Assert.Throws<ManagerError>(action).Message;
-
     [Fact]
     public void PublisherSignatureVerifiesAndATamperedOneDoesNot()
     {
@@ -33,7 +31,7 @@ public class TrustTests
         var signature = Convert.FromBase64String(envelope.Signature);
         signature[10] ^= 1;
         var tampered = JsonSerializer.SerializeToUtf8Bytes(envelope with { Signature = Convert.ToBase64String(signature) }, Contract.Json);
-        Assert.Equal("Publisher signature did not verify.", Refused(() => Signed.Catalog(tampered, p, home.Publisher)));
+        Assert.Equal("Publisher signature did not verify.", Sandbox.Refused(() => Signed.Catalog(tampered, p, home.Publisher)));
     }
 
     [Fact]
@@ -46,7 +44,7 @@ public class TrustTests
         new PemWriter(pem).WriteObject(generator.GenerateKeyPair().Public);
         var verifier = new P256Verifier(new() { [sandbox.ReleaseKeyId] = pem.ToString() });
         var raw = File.ReadAllBytes(sandbox.FeedCatalog(Sandbox.Alpha));
-        Assert.Equal("Not a P-256 publisher key.", Refused(() => Signed.Catalog(raw, sandbox.Home.Product(Sandbox.Alpha), verifier)));
+        Assert.Equal("Not a P-256 publisher key.", Sandbox.Refused(() => Signed.Catalog(raw, sandbox.Home.Product(Sandbox.Alpha), verifier)));
     }
 
     [Theory]
@@ -74,7 +72,7 @@ public class TrustTests
             }
         });
         var home = sandbox.Home;
-        Assert.Equal(message, Refused(() => Signed.Catalog(raw, home.Product(Sandbox.Alpha), home.Publisher)));
+        Assert.Equal(message, Sandbox.Refused(() => Signed.Catalog(raw, home.Product(Sandbox.Alpha), home.Publisher)));
         if (fault == "expired") Assert.Equal(2, Signed.Catalog(raw, home.Product(Sandbox.Alpha), home.Publisher, fresh: false).Releases.Length);
     }
 
@@ -83,15 +81,15 @@ public class TrustTests
     {
         Assert.True(Contract.SemVer("1.10.0") > Contract.SemVer("1.9.0"));
         foreach (var bad in new[] { "1.02.0", "1.0.0-beta", "1.0" })
-            Assert.Equal("Expected a stable x.y.z version.", Refused(() => Contract.SemVer(bad)));
+            Assert.Equal("Expected a stable x.y.z version.", Sandbox.Refused(() => Contract.SemVer(bad)));
     }
 
     [Fact]
     public void JsonIsStrict()
     {
-        Assert.Equal("Duplicate JSON property.", Refused(() => Contract.Parse<Intent>(Sandbox.Text("""{"version":"1.0.0","pin":true,"Pin":false}"""))));
+        Assert.Equal("Duplicate JSON property.", Sandbox.Refused(() => Contract.Parse<Intent>(Sandbox.Text("""{"version":"1.0.0","pin":true,"Pin":false}"""))));
         Assert.Throws<JsonException>(() => Contract.Parse<Intent>(Sandbox.Text("""{"version":"1.0.0","pin":true,"extra":1}""")));
         Assert.Throws<JsonException>(() => Contract.Parse<Licence>(Sandbox.Text("""{"schema":"1","product":"a.b","device":"d","licenceId":"l"}""")));
-        Assert.Equal("Empty document.", Refused(() => Contract.Parse<Intent>(Sandbox.Text("null"))));
+        Assert.Equal("Empty document.", Sandbox.Refused(() => Contract.Parse<Intent>(Sandbox.Text("null"))));
     }
 }
