@@ -113,7 +113,7 @@ sealed class ManagerWindow : Form
             using var dialog = new SaveFileDialog { Filter = "Signed package archive|*.zip", FileName = p.Id + "-" + release.Version + ".zip" };
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             var file = await Task.Run(() => engine.Download(p, release.Version, local, lifetime.Token));
-            await Task.Run(() => File.Copy(file, dialog.FileName, false));
+            await Task.Run(() => File.Copy(file, dialog.FileName, true));
             message.Text = "Saved the verified immutable package.";
         }, actions);
         AddButton("Resume automatic updates", async () =>
