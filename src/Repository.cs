@@ -30,9 +30,9 @@ internal sealed class Repository
         AutomaticDecompression = System.Net.DecompressionMethods.None
     })
     { Timeout = TimeSpan.FromSeconds(40) };
-    private ManagerHome ep;
+    private ManagerHome home;
 
-    public Repository(ManagerHome home) => ep = home;
+    public Repository(ManagerHome home) => this.home = home;
 
     /// <summary>
     /// Streams a feed-relative path into dest. For a file URL there is no response, so the
@@ -43,7 +43,7 @@ internal sealed class Repository
     /// </summary>
     private async Task Copy(string path, Stream dest, long limit, CancellationToken ct)
     {
-        Uri url = new(ep.Feed, path);
+        Uri url = new(home.Feed, path);
         using CancellationTokenSource deadline =
             CancellationTokenSource.CreateLinkedTokenSource(ct);
         // The six-minute deadline is linked to ct and bounds the whole transfer, body reads
@@ -71,8 +71,8 @@ internal sealed class Repository
 
     internal Catalog Cached(Product p, bool fresh = true)
     {
-        string f = Path.Combine(ep.Data(p), "catalog.json");
-        return Signed.Catalog(Disk.Small(f), p, ep.Publisher, fresh);
+        string f = Path.Combine(home.Data(p), "catalog.json");
+        return Signed.Catalog(Disk.Small(f), p, home.Publisher, fresh);
     }
 
     internal async Task<Catalog> Refresh(Product p, CancellationToken ct)
@@ -82,8 +82,8 @@ internal sealed class Repository
         // the stored copy is read back.
         await Copy("catalogs/" + p.Id + ".json", bytes, 2_097_152, ct);
         byte[] raw = bytes.ToArray();
-        Catalog parsed = Signed.Catalog(raw, p, ep.Publisher);
-        string dest = Path.Combine(ep.Data(p), "catalog.json");
+        Catalog parsed = Signed.Catalog(raw, p, home.Publisher);
+        string dest = Path.Combine(home.Data(p), "catalog.json");
         // With no stored catalog, the first signed one is taken as is; otherwise the sequence may
         // only stay equal or rise.
         if (Disk.Attr(dest) is not null)
@@ -118,7 +118,7 @@ internal sealed class Repository
     /// Named by digest, so releases with the same Sha256 share one file.
     /// </summary>
     internal string Archive(Product p, Release r) =>
-        Path.Combine(ep.Data(p), "packages", r.Sha256 + ".zip");
+        Path.Combine(home.Data(p), "packages", r.Sha256 + ".zip");
 
     /// <summary>
     /// Length is checked before hashing, so a wrong-sized file is rejected without being read. The
