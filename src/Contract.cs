@@ -49,7 +49,7 @@ internal static class Contract
     {
         var n = bytes.Length;
         Require(n > 0 && n <= MaxDocument, "Invalid document size.");
-        using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 24 });
+        using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = Json.MaxDepth });
         NoDuplicate(document.RootElement);
         return JsonSerializer.Deserialize<T>(document, Json)
                ?? throw new ManagerError("Empty document.");

@@ -56,7 +56,7 @@ internal static class Disk
         Directory.CreateDirectory(p);
     }
 
-    internal static byte[] Small(string p, int limit = 2_097_152)
+    internal static byte[] Small(string p, int limit = Contract.MaxDocument)
     {
         Plain(p);
         using FileStream f = File.OpenRead(p);

@@ -42,9 +42,9 @@ internal sealed class Images
     }
     private static byte[] ReadSmall(ZipArchiveEntry e)
     {
-        // Only entries from 1 byte up to 2 MiB (2097152) are read, which bounds the buffer
+        // Only entries from 1 byte up to 2 MiB are read, which bounds the buffer
         // allocated next.
-        long size=e.Length;Contract.Require(size>0&&size<=2097152,"Package document too large.");
+        long size=e.Length;Contract.Require(size>0&&size<=Contract.MaxDocument,"Package document too large.");
         using Stream s=e.Open();var bytes=new byte[(int)e.Length];
         // ReadExactly fails on a short stream, and the extra ReadByte fails if the entry
         // decompresses to more bytes than it declares.
@@ -74,7 +74,7 @@ internal sealed class Images
                 declared=checked(declared+e.Length);
                 // Declared file sizes may total at most 1 GiB, and two names that differ only in
                 // case are rejected as duplicates.
-                Contract.Require(e.Length>=0&&declared<=1073741824&&names.TryAdd(canonical,e),"Invalid package inventory.");
+                Contract.Require(e.Length>=0&&declared<=Contract.MaxUnpacked&&names.TryAdd(canonical,e),"Invalid package inventory.");
             }
         }
         return names;

@@ -78,9 +78,9 @@ internal sealed class Repository
     internal async Task<Catalog> Refresh(Product p, CancellationToken ct)
     {
         using MemoryStream bytes = new();
-        // Catalogs are capped at 2 MiB (2,097,152 bytes), the same default Disk.Small uses when
-        // the stored copy is read back.
-        await Copy("catalogs/" + p.Id + ".json", bytes, 2_097_152, ct);
+        // Catalogs are capped at 2 MiB, the same default Disk.Small uses when the stored copy is
+        // read back.
+        await Copy("catalogs/" + p.Id + ".json", bytes, Contract.MaxDocument, ct);
         byte[] raw = bytes.ToArray();
         Catalog parsed = Signed.Catalog(raw, p, home.Publisher);
         string dest = Path.Combine(home.Data(p), "catalog.json");
