@@ -47,8 +47,7 @@ internal static class Contract
     /// </summary>
     internal static T Parse<T>(byte[] bytes)
     {
-        var n = bytes.Length;
-        Require(n > 0 && n <= MaxDocument, "Invalid document size.");
+        Require(bytes.Length > 0 && bytes.Length <= MaxDocument, "Invalid document size.");
         using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = Json.MaxDepth });
         NoDuplicate(document.RootElement);
         return JsonSerializer.Deserialize<T>(document, Json)
@@ -100,21 +99,19 @@ internal static class Contract
     }
 
     internal static bool Label(string? s, int max) =>
-        s is not null && s.Length is > 0 and var n && n <= max &&
+        s is not null && s.Length > 0 && s.Length <= max &&
         !s.Any(char.IsControl);
 
     internal static string EntryPath(string s)
     {
-        var length = s.Length;
-        Require(length > 0 && length <= 220 &&
+        Require(s.Length > 0 && s.Length <= 220 &&
                 s.All(c => char.IsAsciiLetterOrDigit(c) || "/@+_.-".Contains(c)),
             "Unsafe package entry name.");
         // Only the text before a component's first dot is tested against the device names, so
         // con.txt and Aux.dat fail while console.txt passes.
         foreach (var component in s.Split('/'))
         {
-            var entryLength = component.Length;
-            Require(entryLength > 0 && entryLength <= 100 &&
+            Require(component.Length > 0 && component.Length <= 100 &&
                     !component.EndsWith('.') && component is not "." and not ".." &&
                     !Regex.IsMatch(component.Split('.')[0],
                         @"\A(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])\z",

@@ -44,7 +44,7 @@ internal sealed class Images
     {
         // Only entries from 1 byte up to 2 MiB are read, which bounds the buffer
         // allocated next.
-        long size=e.Length;Contract.Require(size>0&&size<=Contract.MaxDocument,"Package document too large.");
+        Contract.Require(e.Length>0&&e.Length<=Contract.MaxDocument,"Package document too large.");
         using Stream s=e.Open();var bytes=new byte[(int)e.Length];
         // ReadExactly fails on a short stream, and the extra ReadByte fails if the entry
         // decompresses to more bytes than it declares.
@@ -55,7 +55,7 @@ internal sealed class Images
     {
         long declared=0;var names=new Dictionary<string,ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
         // Archives must hold between 1 and 4096 entries.
-        int count=z.Entries.Count;Contract.Require(count>0&&count<=4096,"Invalid package file count.");
+        Contract.Require(z.Entries.Count>0&&z.Entries.Count<=4096,"Invalid package file count.");
         foreach(ZipArchiveEntry e in z.Entries)
         {
             // The upper 16 bits of the external attributes hold a Unix mode; 0xF000 keeps its
