@@ -67,14 +67,15 @@ internal static class Signed
         foreach (var r in c.Releases)
         {
             Contract.SemVer(r.Version);
-            var x = r.Compatibility;
-            Contract.SemVer(x.MinimumManager);
+            var compatibility = r.Compatibility;
+            Contract.SemVer(compatibility.MinimumManager);
             // A release may not write a newer schema than it reads, and its package path must be
             // built from its digest, so the archive name and hash cannot disagree.
             Contract.Require(seen.Add(r.Version) && r.Date != default &&
-                Contract.Label(r.Notes, 2000) && Contract.Label(x.Notes, 500) &&
-                Contract.Label(x.Platform, 48) &&
-                x.ReadSchema >= 1 && x.WriteSchema >= 1 && x.WriteSchema <= x.ReadSchema &&
+                Contract.Label(r.Notes, 2000) && Contract.Label(compatibility.Notes, 500) &&
+                Contract.Label(compatibility.Platform, 48) &&
+                compatibility.ReadSchema >= 1 && compatibility.WriteSchema >= 1 &&
+                compatibility.WriteSchema <= compatibility.ReadSchema &&
                 r.Bytes is > 0 and <= Contract.MaxZip && Contract.IsDigest(r.Sha256) &&
                 r.Package == "packages/" + r.Sha256 + ".zip",
                 "Invalid release metadata.");
