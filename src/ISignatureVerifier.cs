@@ -3,7 +3,6 @@
  */
 namespace DorvoTix;
 
-/// <summary>Project signature seam.</summary>
 internal interface ISignatureVerifier
 {
     void Verify(string domain, string kid, byte[] payload, string signature);
